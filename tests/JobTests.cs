@@ -17,6 +17,8 @@ namespace SigLink.Tests
     /// stubs/device.sh links to /dev/ttyACM0.</summary>
     public sealed class DeviceFixture : IDisposable
     {
+        /// <summary>The IC the example host pairs with.</summary>
+        public static readonly BaseIC Sigma100 = new BaseIC { PartNumber = "Sigma100", ChipAddress = 0x68 };
         public readonly SigLinkChannel Channel = new SigLinkChannel();
         public readonly SigLinkDriver Driver;
         public readonly ILinkTransport Transport = TransportHub.Acquire();
@@ -25,7 +27,7 @@ namespace SigLink.Tests
 
         public DeviceFixture()
         {
-            Driver = (SigLinkDriver)BaseChannel.Pair(Channel, new BaseIC { PartNumber = "Sigma100", ChipAddress = 0x68 });
+            Driver = (SigLinkDriver)BaseChannel.Pair(Channel, Sigma100);
             Driver.RegisterAsyncReadCallback((s, e) => Answers.Add(e));
         }
 
@@ -131,7 +133,7 @@ namespace SigLink.Tests
         public void PanelShowsWhenAnotherProjectOwnsTheDsp()
         {
             var other = new SigLinkChannel();
-            var otherDriver = (SigLinkDriver)BaseChannel.Pair(other, new BaseIC { PartNumber = "Sigma100", ChipAddress = 0x68 });
+            var otherDriver = (SigLinkDriver)BaseChannel.Pair(other, DeviceFixture.Sigma100);
             Download(otherDriver);
             var form = new Form();
             form.Controls.Add(_f.Channel.CreateCtrl(0));
@@ -236,7 +238,7 @@ namespace SigLink.Tests
             new BinaryFormatter().Serialize(stream, _f.Channel);
             stream.Position = 0;
             var loaded = (SigLinkChannel)new BinaryFormatter().Deserialize(stream);
-            Assert.NotNull(BaseChannel.Pair(loaded, new BaseIC { PartNumber = "Sigma100", ChipAddress = 0x68 }));
+            Assert.NotNull(BaseChannel.Pair(loaded, DeviceFixture.Sigma100));
             Assert.Equal(before + 2, (int)refs.GetValue(null));
             Assert.Equal(_f.Transport.DeviceName, Status(loaded.CreateCtrl(0)).Text);
             copy.Dispose();

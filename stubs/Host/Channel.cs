@@ -74,9 +74,10 @@ namespace Analog.BaseLib.Channel
             var pc = (PCprotocolAttribute)Attribute.GetCustomAttribute(type, typeof(PCprotocolAttribute));
             if (pc == null || channel.PCdevicesCount(pc.Protocol) <= 0) return null;
             string part = channel.ForceHWdriver(cs, pc.Protocol, ic.PartNumber);
+            if (part == null) return null;
             var driverType = type.Assembly.GetTypes().FirstOrDefault(t => typeof(BaseHWdriver).IsAssignableFrom(t)
                 && ((PartNumberAttribute)Attribute.GetCustomAttribute(t, typeof(PartNumberAttribute)))?.PartNumber == part);
-            if (part == null || driverType == null) return null;
+            if (driverType == null) return null;
             var driver = (BaseHWdriver)Activator.CreateInstance(driverType);
             driver.ChipAddress = ic.ChipAddress;
             channel.SetHWDriverAndIC(new HWdriverKey { ChannelSelect = cs, PartNumber = part }, driver, ic);
