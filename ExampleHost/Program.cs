@@ -58,7 +58,9 @@ internal static class Program
     private static void Show(SigLinkChannel channel)
     {
         var box = new Panel { Width = 210, Height = 130 };
-        box.Controls.Add(channel.CreateCtrl(0));
+        var body = channel.CreateCtrl(0);
+        body.Dock = DockStyle.Fill;
+        box.Controls.Add(body);
         box.Controls.Add(channel.CreateCtrl(-1));
         _panels.Controls.Add(box);
     }
