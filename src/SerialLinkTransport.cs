@@ -717,10 +717,10 @@ namespace SigLink
                 }
             }
             catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException
-                                       || ex is InvalidOperationException)
+                                       || ex is InvalidOperationException || ex is TimeoutException)
             {
                 // PortFailed marks the link lost and throws LinkLostException in place of the
-                // original error.
+                // original error; a TimeoutException here is a write stuck past WriteTimeout.
                 PortFailed(ex);
                 throw;
             }

@@ -63,6 +63,8 @@ namespace SigLink
         [NonSerialized] private Button _writeProgram;
         [NonSerialized] private Button _backup;
         [NonSerialized] private Button _restore;
+        /// <summary>The tooltip of the controls created last; CreateCtrl disposes it before making the next.</summary>
+        [NonSerialized] private ToolTip _tip;
         /// <summary>
         /// True while a RunBusy job runs. It keeps RefreshStatus from overwriting the progress text
         /// and keeps every button disabled.
@@ -162,6 +164,7 @@ namespace SigLink
                 copy._disposed = false;
                 copy._status = null;
                 copy._reset = copy._writeProgram = copy._backup = copy._restore = null;
+                copy._tip = null;
                 copy._busy = false;
                 copy.Init();
             }
@@ -274,7 +277,9 @@ namespace SigLink
             buttons.Controls.Add(_backup, 0, 1);
             buttons.Controls.Add(_restore, 1, 1);
 
-            var tip = new ToolTip();
+            // Only the controls created last stay in use, so the previous view's tooltip is released.
+            _tip?.Dispose();
+            var tip = _tip = new ToolTip();
             tip.SetToolTip(_reset, "Pulse the ADAU1701 /RESET line (the DSP restarts / self-boots)");
             tip.SetToolTip(_writeProgram, "Write the last Link-Compile-Download (with current parameter values) to the self-boot EEPROM");
             tip.SetToolTip(_backup, "Read the whole self-boot EEPROM into a .bin file");

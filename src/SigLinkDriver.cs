@@ -312,6 +312,9 @@ namespace SigLink
                 DispatchRead(null, null);
                 return null;
             }
+            // As in Write(Package[]), the batch's writes are recorded once the whole batch succeeded.
+            foreach (var o in ops_)
+                if (!o.Read) Capture.OnWrite(o.Item.Name, o.Item.Address, o.Item.Values, o.Item.Mode);
             // Returns the fill of the last read package, or null if the batch held only writes.
             PackageReturn last = null;
             for (int i = 0; i < packs.Length; i++)
