@@ -129,7 +129,7 @@ namespace SigLink
                 // An impossible length means this SOF byte was data, so one byte is dropped and
                 // the search resumes.
                 if (len > LinkProto.MaxPayload) { Dropped++; _start++; continue; }
-                if (avail < 7 + len)
+                if (avail < LinkProto.Overhead + len)
                 {
                     // Incomplete frame - but a later SOF that already holds a whole CRC-valid
                     // frame must not wait behind it.
@@ -169,7 +169,7 @@ namespace SigLink
             {
                 if (_buf[i] != LinkProto.Sof) continue;
                 int len = (_buf[i + 3] << 8) | _buf[i + 4];
-                if (len > LinkProto.MaxPayload || i + 7 + len > _end) continue;
+                if (len > LinkProto.MaxPayload || i + LinkProto.Overhead + len > _end) continue;
                 ushort crc = (ushort)((_buf[i + 5 + len] << 8) | _buf[i + 6 + len]);
                 if (crc == LinkProto.Crc16(_buf, i + 1, 4 + len)) return i;
             }

@@ -125,7 +125,7 @@ namespace SigLink
         private readonly byte[] _rx = new byte[16384];
         // HELLO reports max_payload = the device RX buffer; the wire format
         // allows up to 8192 and the actual chunk size is min of the two.
-        private int _maxPayload = 8192;
+        private int _maxPayload = LinkProto.MaxPayload;
         /// <summary>
         /// TickCount of the last heartbeat HELLO; IdleCheck compares against it with int
         /// subtraction, which stays correct when TickCount wraps.
@@ -343,7 +343,7 @@ namespace SigLink
                     if (attempt > 0) Resync();
                     byte[] rsp;
                     byte proto; ushort fw; int max; ushort caps;
-                    if (ExchangeOnce(0, new byte[0], HelloTimeoutMs, out rsp) == LinkStatus.Ok
+                    if (ExchangeOnce(LinkProto.CmdHello, new byte[0], HelloTimeoutMs, out rsp) == LinkStatus.Ok
                         && TryParseHello(rsp, out proto, out fw, out max, out caps))
                         return;
                 }
@@ -418,13 +418,13 @@ namespace SigLink
                 _parser.Clear();
 
                 byte[] rsp;
-                var st = ExchangeOnce(0, new byte[0], HelloTimeoutMs, out rsp);
+                var st = ExchangeOnce(LinkProto.CmdHello, new byte[0], HelloTimeoutMs, out rsp);
                 byte proto; ushort fw; int max; ushort caps;
                 if (st == LinkStatus.Ok && TryParseHello(rsp, out proto, out fw, out max, out caps))
                 {
                     // Only protocol version 1 is accepted; any other version is logged and the
                     // port is closed.
-                    if (proto != 1)
+                    if (proto != LinkProto.ProtoVersion)
                     {
                         Log.Info("transport: " + name + ": incompatible firmware (proto " + proto + ")");
                         // falls through to close
@@ -433,7 +433,7 @@ namespace SigLink
                     {
                         // The chunk limit is the smaller of the wire limit and the device buffer:
                         // a device reporting 4096 gives 4096, and one reporting 16384 gives 8192.
-                        _maxPayload = Math.Min(8192, max);
+                        _maxPayload = Math.Min(LinkProto.MaxPayload, max);
                         _caps = caps;
                         // The firmware word is shown as major.minor from its high and low bytes,
                         // e.g. 0x0103 becomes "1.3".
@@ -539,11 +539,10 @@ namespace SigLink
             req[1] = (byte)(addr >> 8);
             req[2] = (byte)addr;
             Buffer.BlockCopy(data, offset, req, 3, count);
-            byte[] _;
             // The deadline covers the whole payload: count 100 gives OpTimeoutMs(103) = 100 +
             // ceil(2575/1000) = 103 ms. Exchange throws LinkLostException instead of returning
             // when the link dies.
-            var st = Exchange(1, req, OpTimeoutMs(count + 3), out _);
+            var st = Exchange(LinkProto.CmdWrite, req, OpTimeoutMs(count + 3), out _);
             if (st != LinkStatus.Ok)
                 Log.Info(string.Format("L2 WRITE dev=0x{0:X2} addr=0x{1:X4} n={2} failed: {3}", dev, addr, count, st));
             return st;
@@ -564,7 +563,7 @@ namespace SigLink
             byte[] rsp;
             // The deadline is based on n+4 bytes; n = 8191 gives 100 + (204875+999)/1000 = 100 +
             // 205 = 305 ms.
-            var st = Exchange(2, req, OpTimeoutMs(n + 4), out rsp);
+            var st = Exchange(LinkProto.CmdRead, req, OpTimeoutMs(n + 4), out rsp);
             if (st == LinkStatus.Ok)
             {
                 // make the expected size explicit instead of indexing blindly
@@ -580,11 +579,10 @@ namespace SigLink
         /// a single exchange attempt, no retry and no HELLO recovery.</summary>
         public LinkStatus Poll(byte dev)
         {
-            byte[] _;
             // Uses the same request layout as Read with n = 1, with a deadline of OpTimeoutMs(5) =
             // 101 ms. A timeout only resyncs; the link is declared lost only by a port error
             // inside ExchangeOnce or Resync.
-            var st = ExchangeOnce(2, new byte[] { dev, 0, 0, 0, 1 }, OpTimeoutMs(5), out _);
+            var st = ExchangeOnce(LinkProto.CmdRead, new byte[] { dev, 0, 0, 0, 1 }, OpTimeoutMs(5), out _);
             if (st == LinkStatus.LinkTimeout) Resync();
             return st;
         }
@@ -595,11 +593,10 @@ namespace SigLink
         {
             // Without capability bit 0, the call is answered locally with UnknownCmd and nothing
             // is sent.
-            if ((_caps & 1) == 0) return LinkStatus.UnknownCmd;
-            byte[] _;
+            if ((_caps & LinkProto.CapDspReset) == 0) return LinkStatus.UnknownCmd;
             // Uses the fixed 300 ms HELLO deadline along with Exchange's full retry and HELLO
             // recovery.
-            var st = Exchange(3, new byte[0], HelloTimeoutMs, out _);
+            var st = Exchange(LinkProto.CmdDspReset, new byte[0], HelloTimeoutMs, out _);
             Log.Info("L2 DSP_RESET: " + st);
             return st;
         }
@@ -608,9 +605,9 @@ namespace SigLink
         {
             pinLevel = -1;
             // Capability bit 1 gates this command the same way.
-            if ((_caps & 2) == 0) return LinkStatus.UnknownCmd;
+            if ((_caps & LinkProto.CapEepromWp) == 0) return LinkStatus.UnknownCmd;
             byte[] rsp;
-            var st = Exchange(4, new byte[] { (byte)(protect ? 1 : 0) }, HelloTimeoutMs, out rsp);
+            var st = Exchange(LinkProto.CmdEepromWp, new byte[] { (byte)(protect ? 1 : 0) }, HelloTimeoutMs, out rsp);
             // pinLevel stays -1 unless an Ok reply carries a second byte after the status.
             if (st == LinkStatus.Ok && rsp.Length >= 2) pinLevel = rsp[1];
             Log.Info("L2 EEPROM_WP " + (protect ? "protect" : "WRITABLE") + ": " + st + " pin=" + pinLevel);
@@ -643,12 +640,12 @@ namespace SigLink
             // HELLO itself gets no recovery step. For other commands, an Ok status to HELLO keeps
             // the link up and the failed status is returned; no HELLO means Lost plus a
             // LinkLostException, which ends the current job.
-            if (cmd != 0)
+            if (cmd != LinkProto.CmdHello)
             {
                 // HELLO recovery before the link is considered lost.
                 Resync();
                 byte[] hello;
-                if (ExchangeOnce(0, new byte[0], HelloTimeoutMs, out hello) != LinkStatus.Ok)
+                if (ExchangeOnce(LinkProto.CmdHello, new byte[0], HelloTimeoutMs, out hello) != LinkStatus.Ok)
                 {
                     Lost("no HELLO after " + st);
                     throw new LinkLostException("SigLink bridge stopped responding");
