@@ -129,13 +129,13 @@ namespace SigLink
                 // a 2-byte value there with a name ending in CoreRegister counts. Until a
                 // HWConFiguration write arrives, each such value replaces _coreFirst; right after
                 // one, exactly the next value is kept as _coreLast.
-                if (name.EndsWith("CoreRegister") && address == 0x081C && values.Length == 2)
+                if (name.EndsWith("CoreRegister") && address == Adau1701.CoreControl && values.Length == 2)
                 {
                     if (_afterHw) { _coreLast = (byte[])values.Clone(); _afterHw = false; }
                     else _coreFirst = (byte[])values.Clone();
                     return;
                 }
-                if (name == "Program Data" && address == 0x0400)
+                if (name == "Program Data" && address == Adau1701.ParamEnd)
                 {
                     _program = (byte[])values.Clone();
                     // _coreFirst is not cleared here, so a core register value seen before the
@@ -151,7 +151,7 @@ namespace SigLink
                     Buffer.BlockCopy(values, 0, _param, 0, Math.Min(values.Length, _param.Length));
                     return;
                 }
-                if (name.EndsWith("HWConFiguration") && address == 0x081C)
+                if (name.EndsWith("HWConFiguration") && address == Adau1701.CoreControl)
                 {
                     _hwConfig = (byte[])values.Clone();
                     _afterHw = true;
@@ -159,7 +159,7 @@ namespace SigLink
                 }
                 // ParamRAM writes that arrive before the Param block are dropped, since there is
                 // nothing to patch yet.
-                if (_param != null && address < 0x0400)
+                if (_param != null && address < Adau1701.ParamEnd)
                 {
                     if (mode == 1)
                     {

@@ -41,7 +41,7 @@ namespace SigLink
             MemoryStream o = new MemoryStream();
             // The first core register write ORs 0x40 into the second byte; coreFirst must hold at
             // least two bytes.
-            Write(o, 0x081C, new byte[] { coreFirst[0], (byte)(coreFirst[1] | 0x40) });
+            Write(o, Adau1701.CoreControl, new byte[] { coreFirst[0], (byte)(coreFirst[1] | 0x40) });
             for (int i = 0; i < NopsAfterFirstCore; i++) o.WriteByte(MsgNop);
             Write(o, 0x0800, new byte[32]);
             int N = TrimParam(param);
@@ -50,19 +50,19 @@ namespace SigLink
             if (N > 0) Write(o, 0, Slice(param, N));
             Write(o, 0x0400, Slice(program, TrimProgram(program)));
             int pos = 0;
-            ushort addr = 0x081C;
+            ushort addr = Adau1701.CoreControl;
             foreach (int w in HwConfigWidths)
             {
                 if (pos + w > hwConfig.Length) break;
                 // The core register field takes the last core register value.
-                byte[] data = addr == 0x081C ? (byte[])coreLast.Clone() : Slice(hwConfig, pos, w);
+                byte[] data = addr == Adau1701.CoreControl ? (byte[])coreLast.Clone() : Slice(hwConfig, pos, w);
                 Write(o, addr, data);
                 pos += w;
                 addr += 1;
             }
             // The core register is written once more after all fields, as the last write before
             // the end message.
-            Write(o, 0x081C, coreLast);
+            Write(o, Adau1701.CoreControl, coreLast);
             o.WriteByte(MsgEnd);
             return o.ToArray();
         }

@@ -505,7 +505,7 @@ namespace SigLink
             try { img = Eeprom.LoadImage(path); }
             catch (Exception ex) { Error("Cannot read " + path + ":\n" + ex.Message); return; }
             // Accepts 1 to 65536 bytes inclusive; an empty file or one of 65537 bytes is refused.
-            if (img.Length < 1 || img.Length > 65536)
+            if (img.Length < 1 || img.Length > Eeprom.AddressSpace)
             {
                 Error("Image size " + img.Length + " is not 1..65536 bytes.");
                 return;
@@ -564,7 +564,7 @@ namespace SigLink
                 byte dev = d.I2cDev;
                 // Reads back as many bytes as the captured program, starting at 0x0400, from the
                 // DSP address the driver resolved.
-                byte[] got = await t.Run<byte[]>(ops => Adau1701.ReadSplit(ops, dev, 0x0400u, expected.Length));
+                byte[] got = await t.Run<byte[]>(ops => Adau1701.ReadSplit(ops, dev, Adau1701.ParamEnd, expected.Length));
                 bool booted = got != null && got.SequenceEqual(expected);
                 // The DSP is marked as this block's only when the read-back matches exactly; a
                 // mismatch or a failed read clears the owner.
