@@ -183,8 +183,8 @@ namespace SigLink
             }
             // Up to MaxPayload-3 data bytes fit in one request; larger data needs a known word
             // width so that no chunk ends in the middle of a word.
-            int reg = ops.MaxPayload - 3;
-            if (data.Length <= reg)
+            int maxBytes = ops.MaxPayload - 3;
+            if (data.Length <= maxBytes)
                 return ops.Write(dev, (ushort)addr, data, 0, data.Length) == LinkStatus.Ok;
             int word = WordSize(addr);
             if (word == 0)
@@ -194,10 +194,10 @@ namespace SigLink
                 Log.Info(string.Format("register write at 0x{0:X4} len={1} exceeds MAX_PAYLOAD", addr, data.Length));
                 return false;
             }
-            // Largest multiple of the word width that fits. Example: if MaxPayload were 35, reg is
-            // 32, and for 5-byte program words unit is 30 bytes (6 words), so the second chunk
+            // Largest multiple of the word width that fits. Example: if MaxPayload were 35,
+            // maxBytes is 32, and for 5-byte program words unit is 30 bytes (6 words), so the second chunk
             // carries bytes 30..59 to addr+6.
-            int unit = (reg / word) * word;
+            int unit = (maxBytes / word) * word;
             for (int off = 0; off < data.Length; off += unit)
             {
                 int n = Math.Min(unit, data.Length - off);
@@ -219,8 +219,8 @@ namespace SigLink
             if (n < 1) return null;
             // Reads keep MaxPayload-1 bytes per request against MaxPayload-3 for writes, so read
             // chunks can be larger than write chunks for the same MaxPayload.
-            int reg = ops.MaxPayload - 1;
-            if (n <= reg)
+            int maxBytes = ops.MaxPayload - 1;
+            if (n <= maxBytes)
             {
                 byte[] one;
                 return ops.Read(dev, (ushort)addr, n, out one) == LinkStatus.Ok ? one : null;
@@ -229,14 +229,14 @@ namespace SigLink
             // Addresses from 0x0800 up can only be read in one request; a larger n there gives
             // null.
             if (word == 0) return null;
-            int unit = (reg / word) * word;
+            int unit = (maxBytes / word) * word;
             byte[] res = new byte[n];
             for (int off = 0; off < n; )
             {
                 int m = Math.Min(unit, n - off);
                 byte[] part;
-                // Example: with reg 64 over ParamRAM, unit is 64 bytes, so a 100-byte read takes
-                // 64 bytes at addr and then 36 bytes at addr+16.
+                // Example: with maxBytes 64 over ParamRAM, unit is 64 bytes, so a 100-byte read
+                // takes 64 bytes at addr and then 36 bytes at addr+16.
                 if (ops.Read(dev, (ushort)(addr + off / word), m, out part) != LinkStatus.Ok) return null;
                 Buffer.BlockCopy(part, 0, res, off, m);
                 off += unit;

@@ -148,7 +148,7 @@ namespace SigLink
             {
                 // Write protect is lifted once for the whole loop, and only when at least one page
                 // differs.
-                LinkStatus wp = await t.Run(ops => { int err; return ops.SetEepromWriteProtect(false, out err); }).ConfigureAwait(false);
+                LinkStatus wp = await t.Run(ops => { int pinLevel; return ops.SetEepromWriteProtect(false, out pinLevel); }).ConfigureAwait(false);
                 if (wp != LinkStatus.Ok)
                     throw new InvalidOperationException("cannot disable EEPROM write protect (" + wp + "); firmware ≥ 1.2 with a WP GPIO is required");
                 try
@@ -175,7 +175,7 @@ namespace SigLink
                 finally
                 {
                     // Always re-enable write protect, even after a failure.
-                    try { await t.Run(ops => { int err; return ops.SetEepromWriteProtect(true, out err); }).ConfigureAwait(false); }
+                    try { await t.Run(ops => { int pinLevel; return ops.SetEepromWriteProtect(true, out pinLevel); }).ConfigureAwait(false); }
                     catch (Exception ex) { Log.Info("eeprom: re-protect failed " + ex.Message); }
                 }
             }

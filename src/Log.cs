@@ -166,10 +166,10 @@ namespace SigLink
                         // Safeload write into ParamRAM: the last up to 4 bytes fill the
                         // low end of the 4-byte word, the rest of the word is zeroed.
                         byte[] full = new byte[4];
-                        int wh = Math.Min(4, values.Length);
+                        int width = Math.Min(4, values.Length);
                         // Example: a 5-byte safeload value {0x00, 0x01, 0x02, 0x03, 0x04} at
                         // address 0x0010 stores {0x01, 0x02, 0x03, 0x04} at bytes 64..67.
-                        Buffer.BlockCopy(values, values.Length - wh, full, 4 - wh, wh);
+                        Buffer.BlockCopy(values, values.Length - width, full, 4 - width, width);
                         Buffer.BlockCopy(full, 0, _param, (int)address * 4, 4);
                     }
                     else

@@ -44,10 +44,10 @@ namespace SigLink
             Write(o, Adau1701.CoreControl, new byte[] { coreFirst[0], (byte)(coreFirst[1] | 0x40) });
             for (int i = 0; i < NopsAfterFirstCore; i++) o.WriteByte(MsgNop);
             Write(o, 0x0800, new byte[32]);
-            int N = TrimParam(param);
+            int paramLength = TrimParam(param);
             // An all-zero parameter block produces no write message, while the program write is
             // always present, since TrimProgram keeps at least one block.
-            if (N > 0) Write(o, 0, Slice(param, N));
+            if (paramLength > 0) Write(o, 0, Slice(param, paramLength));
             Write(o, 0x0400, Slice(program, TrimProgram(program)));
             int pos = 0;
             ushort addr = Adau1701.CoreControl;

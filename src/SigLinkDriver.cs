@@ -277,7 +277,7 @@ namespace SigLink
             byte dev = Dev;
             // Read flags, items and lengths are copied out before the job, so the worker never
             // touches the Package objects.
-            var ops_ = packs.Select(p => new
+            var steps = packs.Select(p => new
             {
                 Read = p.read,
                 Item = Item(p),
@@ -289,9 +289,9 @@ namespace SigLink
                 {
                     // Stops at the first failing write or read; anything done earlier in the batch
                     // stays applied on the device.
-                    for (int idx = 0; idx < ops_.Length; idx++)
+                    for (int idx = 0; idx < steps.Length; idx++)
                     {
-                        var o = ops_[idx];
+                        var o = steps[idx];
                         if (!o.Read)
                         {
                             if (!Adau1701.WriteItems(ops, dev, new[] { o.Item }))
@@ -313,7 +313,7 @@ namespace SigLink
                 return null;
             }
             // As in Write(Package[]), the batch's writes are recorded once the whole batch succeeded.
-            foreach (var o in ops_)
+            foreach (var o in steps)
                 if (!o.Read) Capture.OnWrite(o.Item.Name, o.Item.Address, o.Item.Values, o.Item.Mode);
             // Returns the fill of the last read package, or null if the batch held only writes.
             PackageReturn last = null;
