@@ -353,7 +353,7 @@ namespace SigLink
             get
             {
                 object owner = TransportHub.DspOwner;
-                return owner != null && _driver != null && owner != (object)_driver;
+                return owner != null && _driver != null && owner != _driver;
             }
         }
 
@@ -449,7 +449,7 @@ namespace SigLink
             await RunBusy("Reset DSP", async (t, p) =>
             {
                 // The reset runs as a job on the transport's single transaction thread.
-                LinkStatus st = await t.Run<LinkStatus>(ops => ops.DspReset());
+                LinkStatus st = await t.Run(ops => ops.DspReset());
                 Log.Info("channel: Reset DSP -> " + st);
                 // After a successful reset the DSP no longer runs any downloaded program, so no
                 // driver owns it.
@@ -552,7 +552,7 @@ namespace SigLink
                     MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes;
                 if (!reset) return;
                 p.Report("Resetting DSP…");
-                LinkStatus st = await t.Run<LinkStatus>(ops => ops.DspReset());
+                LinkStatus st = await t.Run(ops => ops.DspReset());
                 if (st != LinkStatus.Ok)
                 {
                     Error("Reset DSP failed: " + st);
@@ -564,7 +564,7 @@ namespace SigLink
                 byte dev = d.I2cDev;
                 // Reads back as many bytes as the captured program, starting at 0x0400, from the
                 // DSP address the driver resolved.
-                byte[] got = await t.Run<byte[]>(ops => Adau1701.ReadSplit(ops, dev, Adau1701.ParamEnd, expected.Length));
+                byte[] got = await t.Run(ops => Adau1701.ReadSplit(ops, dev, Adau1701.ParamEnd, expected.Length));
                 bool booted = got != null && got.SequenceEqual(expected);
                 // The DSP is marked as this block's only when the read-back matches exactly; a
                 // mismatch or a failed read clears the owner.

@@ -175,7 +175,7 @@ namespace SigLink
             byte dev = Dev;
             // Null packages are skipped here. The timeout and the log line still count the whole
             // array.
-            var items = packs.Where(p => (object)p != null).Select(Item).ToList();
+            var items = packs.Where(p => p != null).Select(Item).ToList();
             bool ok = RunSync("Write(Package[]) n=" + packs.Length,
                               ops => Adau1701.WriteItems(ops, dev, items),
                               SyncTimeoutMs(packs));
